@@ -43,7 +43,7 @@ namespace Scenic.Passports
 				TextAlign = ContentAlignment.MiddleLeft };
 		}
 
-		static void Style(Button b, string text, bool primary = false)
+		internal static void Style(Button b, string text, bool primary = false)
 		{
 			b.Text = text; b.FlatStyle = FlatStyle.Flat; b.FlatAppearance.BorderSize = 1;
 			b.FlatAppearance.BorderColor = primary ? Sea : Color.FromArgb(206, 216, 205);
