@@ -475,8 +475,10 @@ namespace Scenic.Passports
 		void RefreshState()
 		{
 			// actualLayout is used after a run. Otherwise the layout is estimated from the
-			// standard area.
-			Layout layout = !country.Sized ? null : actualLayout ?? Scenic.Passports.Layout.Arrange(country, Imaging.StandardArea);
+			// standard area, and a size that no layout fits has none.
+			Layout layout = null;
+			try { if (country.Sized) layout = actualLayout ?? Scenic.Passports.Layout.Arrange(country, Imaging.StandardArea); }
+			catch (InvalidOperationException) { }
 			title.Text = marking ? "Frame the portrait" : (cropProblem.Length > 0 || layout == null ? "Portrait" : "Sheet preview");
 			confirmSize.Visible = country.Route == "reference";
 			source.Width = confirmSize.Visible ? 173 : 300;

@@ -126,9 +126,11 @@ public class JobTests
 	public void ShopPresetRoundTripsThroughTheDialogs()
 	{
 		Country tuvalu = World.All.Single(c => c.Code == "TV");
+		string folder = Folder(), face = Portrait(folder, true), state = null;
 		using (var paper = new PaperDialog(tuvalu, null))
 		{
-			paper.Show(); paper.width.Text = "35"; paper.height.Text = "45"; paper.head.Text = "45";
+			// The size the dialog offers for a 600 × 800 px portrait at 96 dpi, too large for the sheet.
+			paper.Show(); paper.width.Text = "158.8"; paper.height.Text = "211.7"; paper.head.Text = "211.7";
 			paper.ok.PerformClick();
 			Assert.Equal("The head height must be less than the photo height.", paper.problem.Text);
 			Assert.Null(paper.Result);
@@ -136,7 +138,18 @@ public class JobTests
 			Assert.Equal("shop", paper.Result.Route);
 		}
 		Country kept = Presets.Catalog().Single(c => c.Code == "TV");
-		Assert.Equal(new object[] { "shop", 35.0, 45.0, 32.0 }, new object[] { kept.Route, kept.Width, kept.Height, kept.Head });
+		Assert.Equal(new object[] { "shop", 158.8, 211.7, 32.0 }, new object[] { kept.Route, kept.Width, kept.Height, kept.Head });
+		// A kept size that no layout fits is shown as a crop problem, and the window stays usable.
+		using (var bench = new Workbench(q => new PrinterJob(q), folder, folder))
+		{
+			bench.Shown += async (s, e) =>
+			{
+				try { await bench.RestorePreview("TV", face); state = Field<Label>(bench, "state").Text; }
+				finally { bench.Dispose(); }
+			};
+			Application.Run(bench);
+		}
+		Assert.Equal("The printer margins leave too little room for this size.", state);
 		using (var catalogue = new CatalogDialog())
 		{
 			catalogue.Show(); catalogue.search.Text = "Tuvalu"; catalogue.list.Items[0].Selected = true;
