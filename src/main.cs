@@ -261,9 +261,9 @@ namespace Scenic.Passports {
         /// <summary>
         /// Converts millimetres to pixels at a fixed 300 dpi. For example, 35 mm becomes 413 px.
         /// </summary>
-        public static int Px(double mm) { return (int)Math.Round(mm * 300 / 25.4); }
+        public static int Px(double mm) { return (int)Math.Round(mm * Dpi / 25.4); }
         public static Bitmap Scale(Image image, RectangleF crop, Size size) {
-            Bitmap result = new Bitmap(size.Width, size.Height, PixelFormat.Format24bppRgb); result.SetResolution(300, 300);
+            Bitmap result = new Bitmap(size.Width, size.Height, PixelFormat.Format24bppRgb); result.SetResolution(Dpi, Dpi);
             using (Graphics g = Graphics.FromImage(result))
             using (ImageAttributes attributes = new ImageAttributes()) {
                 g.Clear(Color.White); g.InterpolationMode = InterpolationMode.HighQualityBicubic; g.PixelOffsetMode = PixelOffsetMode.Half;
@@ -275,7 +275,7 @@ namespace Scenic.Passports {
             return result;
         }
         public static Bitmap Sheet(Bitmap tile, Layout layout) {
-            Bitmap result = new Bitmap(SheetW, SheetH, PixelFormat.Format24bppRgb); result.SetResolution(300, 300);
+            Bitmap result = new Bitmap(SheetW, SheetH, PixelFormat.Format24bppRgb); result.SetResolution(Dpi, Dpi);
             using (Graphics g = Graphics.FromImage(result)) using (Bitmap rotated = layout.Rotated ? new Bitmap(tile) : null) {
                 // Rotates a copy, so the caller's tile keeps its orientation.
                 if (rotated != null) rotated.RotateFlip(RotateFlipType.Rotate90FlipNone); Bitmap source = rotated ?? tile;
