@@ -249,12 +249,12 @@ namespace Scenic.Passports {
                 // 2 length bytes, the 14-byte header and the profile. The 65000-byte cap in
                 // LoadProfile keeps this within a 16-bit field, so it fits in one chunk, numbered
                 // 1 of 1.
-                int sof = 4 + (jpg[4] << 8) + jpg[5], length = Profile.Length + 16;
-                stream.Write(jpg, 0, sof);
+                int insertAt = 4 + (jpg[4] << 8) + jpg[5], length = Profile.Length + 16;
+                stream.Write(jpg, 0, insertAt);
                 stream.WriteByte(0xff); stream.WriteByte(0xe2); stream.WriteByte((byte)(length >> 8)); stream.WriteByte((byte)length);
                 byte[] marker = Encoding.ASCII.GetBytes("ICC_PROFILE\0"); stream.Write(marker, 0, marker.Length);
                 stream.WriteByte(1); stream.WriteByte(1); stream.Write(Profile, 0, Profile.Length);
-                stream.Write(jpg, sof, jpg.Length - sof);
+                stream.Write(jpg, insertAt, jpg.Length - insertAt);
                 return stream.ToArray();
             }
         }
