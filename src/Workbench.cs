@@ -430,7 +430,7 @@ namespace Scenic.Passports
 		{
 			// While marking, the raw portrait is shown so clicks map onto it. Otherwise the built
 			// sheet is shown when one exists.
-			Image image = photo == null ? null : marking || display == null ? (Image)photo.Image : display;
+			Image image = photo == null ? null : marking || display == null ? photo.Image : display;
 			if (image == null)
 			{
 				var area = preview.ClientRectangle;
